@@ -30,13 +30,13 @@ wait_for()
     done
 }
 
-# Counts the lines of file $1 that hold $2, at least $3 of them.
+# Succeeds when file $1 has at least $3 lines that hold $2.
 lines_at_least()
 {
     [ "$(grep -c "$2" "$1" 2>/dev/null)" -ge "$3" ] 2>/dev/null
 }
 
-# The Arduino stand-in has received all of $1.
+# Succeeds when the Arduino stand-in has received exactly $1.
 received()
 {
     [ "$(cat "$dir/arduino.txt")" = "$1" ]

@@ -51,19 +51,27 @@ namespace SNESControllerServer
                     Socket connectionSocket = Server.AcceptSocket();
                     Console.WriteLine("Connection accepted from " + connectionSocket.RemoteEndPoint);
                     Byte[] receivedBytes = new byte[100];
-                    int Received = connectionSocket.Receive(receivedBytes);
-                    string s = Encoding.UTF8.GetString(receivedBytes, 0, Received);
-                    Console.WriteLine("INPUT: " + s);
-                    arduino.Write(s);
-                    Thread.Sleep(1);
+                    try
+                    {
+                        int Received = connectionSocket.Receive(receivedBytes);
+                        string s = Encoding.UTF8.GetString(receivedBytes, 0, Received);
+                        Console.WriteLine("INPUT: " + s);
+                        arduino.Write(s);
+                        Thread.Sleep(1);
+                    }
+                    catch(SocketException e)
+                    {
+                        //the client dropped the connection: show why and wait for the next one
+                        Console.WriteLine("Connection lost: " + e.Message);
+                    }
                     connectionSocket.Close();
                     Server.Stop();
                 }
                 
             }
-            catch(Exception)
+            catch(Exception e)
             {
-                Console.WriteLine("ERROR.\n");
+                Console.WriteLine("ERROR: " + e.Message + "\n");
                 Console.WriteLine("Make sure the server IP address in 'serverip.txt' is correct.");
                 Console.WriteLine("Make sure the COM port in 'com.txt' is correct.");
                 Console.WriteLine("Make sure the arduino is connected and powered on.");

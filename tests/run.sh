@@ -47,11 +47,13 @@ dir=$(mktemp -d)
 echo "$dir/missing" > "$dir/com.txt"
 echo 127.0.0.1 > "$dir/serverip.txt"
 (cd "$dir" && echo | timeout 20 dotnet "$dll" > out.txt 2>&1) &&
+grep -q "^ERROR: .*$dir/missing" "$dir/out.txt" &&
 grep -q "Make sure the COM port in 'com.txt' is correct." "$dir/out.txt"
-check $? "ERROR help when the port in com.txt is not there"
+check $? "ERROR help, with its cause, when the port in com.txt is not there"
 rm -rf "$dir"
 
-# Start and relay: two connections, each input written on to the Arduino stand-in.
+# Start and relay: each input written on to the Arduino stand-in, also after a
+# connection that the client drops with a reset.
 dir=$(mktemp -d)
 echo "$dir/ttyACM0" > "$dir/com.txt"
 echo 127.0.0.1 > "$dir/serverip.txt"
@@ -63,10 +65,12 @@ program=$!
 wait_for lines_at_least "$dir/out.txt" "Waiting for a connection" 1 &&
 printf A | socat - tcp:127.0.0.1:80 &&
 wait_for lines_at_least "$dir/out.txt" "Waiting for a connection" 2 &&
+socat -u /dev/null tcp:127.0.0.1:80,linger=0,shut-close &&
+wait_for lines_at_least "$dir/out.txt" "Waiting for a connection" 3 &&
 printf START | socat - tcp:127.0.0.1:80 &&
 wait_for lines_at_least "$dir/out.txt" "^INPUT: START$" 1 &&
 wait_for received ASTART
-check $? "start and relay of two connections to the Arduino"
+check $? "start and relay to the Arduino, also after a dropped connection"
 kill "$program" "$stub" 2>/dev/null
 rm -rf "$dir"
 
